@@ -48,7 +48,7 @@ internal static class WebJoin {
         }
     }
 
-    private static int RoomFromUri(string value) {
+    internal static int RoomFromUri(string value) {
         // Only these two exact links are accepted, case-insensitively. Anything else yields 0 and
         // Main does nothing.
         if (string.Equals(value, "defilade-lan://join/1", StringComparison.OrdinalIgnoreCase)) return 1;
@@ -94,7 +94,7 @@ internal static class WebJoin {
         return null;
     }
 
-    private static void Install(string executable) {
+    internal static void Install(string executable) {
         executable = Path.GetFullPath(executable);
         string solo = ClientScript(executable);
         if (!File.Exists(solo)) throw new InvalidOperationException("请先用客户端包里的 Defilade-Assist.exe 安装联机补丁。");
@@ -165,7 +165,7 @@ internal static class WebJoin {
         }
     }
 
-    private static void Join(int room) {
+    internal static void Join(int room) {
         string game = (string)Registry.GetValue(@"HKEY_CURRENT_USER\" + Configuration, "Game", null);
         if (string.IsNullOrEmpty(game) || !File.Exists(game) || !File.Exists(ClientScript(game))) {
             throw new InvalidOperationException("请先运行网页加入工具，选择安装了联机补丁的游戏目录。");
