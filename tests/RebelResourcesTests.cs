@@ -69,6 +69,7 @@ public class RebelResourcesTests {
         Assert.True(status.Verified);
         Assert.Equal("1.0.0.0", status.Version);
         File.WriteAllText(Path.Combine(target, "techfix.zip"), "CONTENT OF techfix.zip");
+        File.SetLastWriteTimeUtc(Path.Combine(target, "techfix.zip"), DateTime.UtcNow.AddMinutes(1));
         Assert.Equal("文件校验失败：techfix.zip", rebels.Verify().Detail);
 
         File.WriteAllText(Path.Combine(target, "techfix.zip"), "shorter");
