@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Start command for the two programs with the stand-ins, after the build (dotnet test Defilade.slnx).
-# Lays out, under ${DEFILADE_RUN:-/tmp/defilade-run}, a Steam library (the Steam stand-in, the game
+# Builds the Steam stand-in (dotnet build) and the game stand-in (gcc) when they are missing; lays
+# out, under ${DEFILADE_RUN:-/tmp/defilade-run}, a Steam library (the Steam stand-in, the game
 # stand-in and its placeholder pack) and a client folder (the built launcher and the placeholder
-# payload), runs the Steam stand-in once to record itself, puts the Notepad stand-in on PATH and
+# payload); runs the Steam stand-in once to record itself, puts the Notepad stand-in on PATH and
 # starts the program.
 # Usage: bash stubs/run.sh launcher
 #        bash stubs/run.sh webjoin [defilade-lan://join/1]
@@ -18,6 +19,7 @@ if [ ! -d "$steam/steamapps" ]; then
     cp -r "$repo/stubs/library/steamapps" "$steam/"
     sed -i "s|@LIBRARY@|$steam|" "$steam/steamapps/libraryfolders.vdf"
 fi
+[ -f "$repo/stubs/steam/bin/Debug/net48/steam.exe" ] || dotnet build "$repo/stubs/steam/steam.csproj" >&2
 cp "$repo/stubs/steam/bin/Debug/net48/steam.exe" "$steam/"
 [ "$game/Defilade.exe" -nt "$repo/stubs/game/defilade.c" ] || gcc -O2 -o "$game/Defilade.exe" "$repo/stubs/game/defilade.c"
 export MONO_IOMAP=all PATH="$repo/stubs/notepad:$PATH"
