@@ -847,8 +847,9 @@ internal sealed class Launcher : Form
                 return;
             }
             // A newer release is opened, and this window closed, only when no game launch is being
-            // watched; otherwise it waits until the launcher is reopened.
-            if (!watching && TryOpenRelease(next, installer.GameDirectory, englishEdition.Checked))
+            // watched and no install or add-on operation holds the window open; otherwise it waits
+            // until the launcher is reopened.
+            if (!watching && !installing && !rebelsBusy && TryOpenRelease(next, installer.GameDirectory, englishEdition.Checked))
             {
                 Close();
                 return;

@@ -439,7 +439,7 @@ internal sealed class RebelResources {
                 protocol = release.protocol,
                 gameBuild = DetectGameBuild(game),
                 installedAt = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
-                restore = manualBackup.Length > 0 ? RelativeBackup(manualBackup) : safeRestore,
+                restore = manualBackup.Length > 0 ? RelativeBackup(manualBackup) : safeRestore.Length > 0 ? previous.restore : "",
                 files = release.files
             };
             JavaScriptSerializer receiptSerializer = new JavaScriptSerializer();
