@@ -28,11 +28,11 @@ case "${1:-}" in
     launcher)
         mkdir -p "$client"
         cp -r "$repo/stubs/payload" "$client/"
-        cp "$repo/001_part/bin/Debug/net48/Defilade-Assist.exe" "$repo/001_part/bin/Debug/net48/Defilade-Assist.exe.config" "$client/"
+        cp "$repo/Defilade-Assist/bin/Debug/net48/Defilade-Assist.exe" "$repo/Defilade-Assist/bin/Debug/net48/Defilade-Assist.exe.config" "$client/"
         exec mono "$client/Defilade-Assist.exe" ;;
     webjoin)
         shift
-        exec mono "$repo/002_part/bin/Debug/net48/DefiladeWebJoin.exe" "$@" ;;
+        exec mono "$repo/DefiladeWebJoin/bin/Debug/net48/DefiladeWebJoin.exe" "$@" ;;
     *)
         echo "usage: bash stubs/run.sh launcher | webjoin [link]" >&2
         exit 2 ;;
