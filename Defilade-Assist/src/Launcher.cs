@@ -1037,7 +1037,7 @@ internal sealed class Launcher : Form
             start.FileName = installer.SteamPath;
             // The game log path is passed in so RefreshStatus can tail it for the load markers.
             // The trailing switch is added only for the patched edition.
-            start.Arguments = "-applaunch 5592220 --log-file \"" + launchLog.GamePath + "\"" +
+            start.Arguments = "-applaunch " + PortableInstall.SteamAppId + " --log-file \"" + launchLog.GamePath + "\"" +
                               (launchingEnglish ? "" : " -- --defilade-assist");
             start.WorkingDirectory = installer.GameDirectory;
             start.UseShellExecute = false;
