@@ -42,9 +42,6 @@ internal sealed class Launcher : Form
         Failed
     }
 
-    private static readonly Color NameOkColor = Color.FromArgb(169, 209, 179);
-    private static readonly Color NameErrorColor = Color.FromArgb(255, 177, 157);
-
     // 玩家名字输入：1–24 位英文字母或数字。
     private void InitPlayerNameState()
     {
@@ -88,7 +85,7 @@ internal sealed class Launcher : Form
         string error;
         if (!playerNames.TrySet(typed, out error))
         {
-            SetPlayerNameMessage(error, NameErrorColor);
+            SetPlayerNameMessage(error, ErrorColor);
             return;
         }
         playerNameDirty = true;
@@ -155,7 +152,7 @@ internal sealed class Launcher : Form
         }
         else
         {
-            SetPlayerNameMessage(error, NameErrorColor);
+            SetPlayerNameMessage(error, ErrorColor);
         }
     }
 
@@ -191,7 +188,7 @@ internal sealed class Launcher : Form
         string chosen = PlayerNamePrompt.Ask(this, playerNameBox.Text);
         if (string.IsNullOrEmpty(chosen))
         {
-            SetPlayerNameMessage("未填写玩家名字：启动游戏前会再次要求填写。", NameErrorColor);
+            SetPlayerNameMessage("未填写玩家名字：启动游戏前会再次要求填写。", ErrorColor);
             return;
         }
         playerNameBox.Text = chosen;
@@ -203,7 +200,7 @@ internal sealed class Launcher : Form
         }
         else
         {
-            SetPlayerNameMessage(error, NameErrorColor);
+            SetPlayerNameMessage(error, ErrorColor);
             return;
         }
         RefreshPlayerNameHint();
@@ -218,12 +215,12 @@ internal sealed class Launcher : Form
         string typed = PlayerName.Normalize(playerNameBox.Text);
         if (typed.Length == 0)
         {
-            SetPlayerNameMessage("首次使用请填写玩家名字（1–24 位英文字母或数字）。", NameErrorColor);
+            SetPlayerNameMessage("首次使用请填写玩家名字（1–24 位英文字母或数字）。", ErrorColor);
             return;
         }
         if (!PlayerName.IsValid(typed))
         {
-            SetPlayerNameMessage("玩家名字需为 1–24 位英文字母或数字。", NameErrorColor);
+            SetPlayerNameMessage("玩家名字需为 1–24 位英文字母或数字。", ErrorColor);
             return;
         }
         string running = "";
@@ -233,7 +230,7 @@ internal sealed class Launcher : Form
         {
             running = " · 游戏运行中，重启游戏后生效";
         }
-        SetPlayerNameMessage("联机 ID：" + typed + running, NameOkColor);
+        SetPlayerNameMessage("联机 ID：" + typed + running, ReadyColor);
     }
 
     private void SetPlayerNameMessage(string message, Color color)
