@@ -45,10 +45,10 @@ internal sealed class Launcher : Form
     // 玩家名字输入：1–24 位英文字母或数字。
     private void InitPlayerNameState()
     {
-        playerNames = new PlayerName();
+        playerName = new PlayerName();
         if (playerNameBox != null)
         {
-            playerNameBox.Text = playerNames.Value;
+            playerNameBox.Text = playerName.Value;
         }
     }
 
@@ -59,7 +59,7 @@ internal sealed class Launcher : Form
 
     private void SavePlayerNameFromInput(object sender, EventArgs args)
     {
-        if (playerNames == null)
+        if (playerName == null)
         {
             return;
         }
@@ -72,7 +72,7 @@ internal sealed class Launcher : Form
         }
         // An unchanged name still rewrites the config when nothing is pending and the game is not
         // running. While the game runs, nothing is queued for an unchanged name.
-        if (typed == playerNames.Value)
+        if (typed == playerName.Value)
         {
             if (!playerNameDirty && !installer.GameIsRunning())
             {
@@ -83,7 +83,7 @@ internal sealed class Launcher : Form
             return;
         }
         string error;
-        if (!playerNames.TrySet(typed, out error))
+        if (!playerName.TrySet(typed, out error))
         {
             SetPlayerNameMessage(error, ErrorColor);
             return;
@@ -108,12 +108,12 @@ internal sealed class Launcher : Form
             return false;
         }
 
-        if (playerNames == null)
+        if (playerName == null)
         {
             return false;
         }
         string saveError;
-        if (typed != playerNames.Value && !playerNames.TrySet(typed, out saveError))
+        if (typed != playerName.Value && !playerName.TrySet(typed, out saveError))
         {
             MessageBox.Show(this, saveError, "无法保存玩家名字", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
@@ -136,12 +136,12 @@ internal sealed class Launcher : Form
 
     private void WritePlayerNameConfig(bool reportFailure)
     {
-        if (playerNames == null)
+        if (playerName == null)
         {
             return;
         }
         string error;
-        if (playerNames.WriteLanConfig(out error))
+        if (playerName.WriteLanConfig(out error))
         {
             return;
         }
@@ -159,7 +159,7 @@ internal sealed class Launcher : Form
     // 游戏退出后写入待同步的玩家名字。
     private void SyncPlayerNameConfigIfIdle()
     {
-        if (playerNames == null || installer == null || !playerNameDirty)
+        if (playerName == null || installer == null || !playerNameDirty)
         {
             return;
         }
@@ -176,11 +176,11 @@ internal sealed class Launcher : Form
 
     private void PromptPlayerNameIfMissing()
     {
-        if (IsDisposed || playerNames == null)
+        if (IsDisposed || playerName == null)
         {
             return;
         }
-        if (PlayerName.IsValid(playerNames.Value))
+        if (PlayerName.IsValid(playerName.Value))
         {
             RefreshPlayerNameHint();
             return;
@@ -193,7 +193,7 @@ internal sealed class Launcher : Form
         }
         playerNameBox.Text = chosen;
         string error;
-        if (playerNames.TrySet(chosen, out error))
+        if (playerName.TrySet(chosen, out error))
         {
             playerNameDirty = true;
             SyncPlayerNameConfigIfIdle();
@@ -208,7 +208,7 @@ internal sealed class Launcher : Form
 
     private void RefreshPlayerNameHint()
     {
-        if (playerNameHint == null || playerNames == null)
+        if (playerNameHint == null || playerName == null)
         {
             return;
         }
@@ -226,7 +226,7 @@ internal sealed class Launcher : Form
         string running = "";
         // The pending note is shown whenever a write is queued, or when the saved name is in use
         // by a running game.
-        if (playerNameDirty || (typed == playerNames.Value && installer != null && installer.GameIsRunning()))
+        if (playerNameDirty || (typed == playerName.Value && installer != null && installer.GameIsRunning()))
         {
             running = " · 游戏运行中，重启游戏后生效";
         }
@@ -707,7 +707,7 @@ internal sealed class Launcher : Form
     // 玩家名字
     private readonly TextBox playerNameBox = new TextBox();
     private readonly Label playerNameHint = new Label();
-    private PlayerName playerNames;
+    private PlayerName playerName;
     // 名字已改但游戏运行中无法写入，待退出后同步
     private bool playerNameDirty;
 
@@ -1041,19 +1041,19 @@ internal sealed class Launcher : Form
             start.CreateNoWindow = true;
             // The returned Steam process is only checked for null and then released; the game
             // process itself is found later by TrackGameProcess.
-            Process ignored = Process.Start(start);
+            Process steam = Process.Start(start);
             try
             {
-                if (ignored == null)
+                if (steam == null)
                 {
                     throw new InvalidOperationException("Steam 未返回启动进程。");
                 }
             }
             finally
             {
-                if (ignored != null)
+                if (steam != null)
                 {
-                    ignored.Dispose();
+                    steam.Dispose();
                 }
             }
             // While waiting for the game process to appear, the status is polled every 150 ms.
@@ -1256,8 +1256,8 @@ internal sealed class Launcher : Form
     {
         if (gameProcess == null)
         {
-            Process signaledProcess = installer.FindGameProcess(false);
-            if (signaledProcess == null)
+            Process foundProcess = installer.FindGameProcess(false);
+            if (foundProcess == null)
             {
                 return;
             }
@@ -1266,13 +1266,13 @@ internal sealed class Launcher : Form
                 // Reading Handle opens and holds a process handle. Holding it lets ExitCode be
                 // read after the game exits. If the process has already gone or access is denied,
                 // the exception is swallowed and the next tick tries again.
-                if (signaledProcess.Handle != IntPtr.Zero)
+                if (foundProcess.Handle != IntPtr.Zero)
                 {
-                    gameProcess = signaledProcess;
+                    gameProcess = foundProcess;
                     // Once the game process is held, exit detection no longer needs fast polling,
                     // so the timer drops back from 150 ms to 700 ms.
                     timer.Interval = 700;
-                    launchLog.Write("检测到游戏进程 PID " + signaledProcess.Id);
+                    launchLog.Write("检测到游戏进程 PID " + foundProcess.Id);
                 }
             }
             catch (InvalidOperationException)
@@ -1285,9 +1285,9 @@ internal sealed class Launcher : Form
             {
                 // The found process is kept only when it was adopted as gameProcess; every other
                 // instance is disposed here so polling does not leak handles.
-                if (!ReferenceEquals(gameProcess, signaledProcess))
+                if (!ReferenceEquals(gameProcess, foundProcess))
                 {
-                    signaledProcess.Dispose();
+                    foundProcess.Dispose();
                 }
             }
         }
@@ -1409,18 +1409,18 @@ internal sealed class Launcher : Form
     private void BuildSettings()
     {
         Panel panel = new Panel { BackColor = Surface, Bounds = new Rectangle(28, 115, 632, 205), TabIndex = 0 };
-        Label footerGame = new Label { Text = "游戏目录" };
-        StyleLabel(footerGame, new Rectangle(18, 20, 94, 36), 10F, Foreground);
+        Label gameLabel = new Label { Text = "游戏目录" };
+        StyleLabel(gameLabel, new Rectangle(18, 20, 94, 36), 10F, Foreground);
         Label versionLabel = new Label { Text = "启动版本" };
         StyleLabel(versionLabel, new Rectangle(18, 86, 94, 37), 10F, Foreground);
         Label playerLabel = new Label { Text = "玩家名字" };
         StyleLabel(playerLabel, new Rectangle(18, 142, 94, 36), 10F, Foreground);
-        panel.Controls.AddRange(new Control[] { footerGame, versionLabel, playerLabel });
+        panel.Controls.AddRange(new Control[] { gameLabel, versionLabel, playerLabel });
         panel.Controls.Add(new Panel { BackColor = Outline, Bounds = new Rectangle(18, 72, 596, 1) });
         panel.Controls.Add(new Panel { BackColor = Outline, Bounds = new Rectangle(18, 130, 596, 1) });
 
         Panel gameBox = new Panel { BackColor = Input, Bounds = new Rectangle(117, 20, 396, 36), TabIndex = 0 };
-        gamePath.AccessibleName = footerGame.Text;
+        gamePath.AccessibleName = gameLabel.Text;
         gamePath.Bounds = new Rectangle(10, 8, 376, 22);
         gamePath.BorderStyle = BorderStyle.None;
         gamePath.AutoSize = false;
