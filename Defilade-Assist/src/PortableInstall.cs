@@ -32,7 +32,7 @@ internal sealed class PortableInstall {
     private readonly List<Profile> profiles = new List<Profile>();
     private readonly string profileError;
     private string examinedPatch;
-    private bool installedPatch;
+    private bool examinedPatchMatches;
     internal string GameDirectory { get; set; }
     internal string SteamPath { get; set; }
     internal PortableInstall(string directory, bool findSteam) {
@@ -158,12 +158,12 @@ internal sealed class PortableInstall {
         string visibleSignature = signature.ToString();
         // The signature covers sizes and write times. If they are unchanged and recheck is false,
         // the cached result is reused instead of hashing every file again.
-        if (!recheck && visibleSignature == examinedPatch) return installedPatch;
+        if (!recheck && visibleSignature == examinedPatch) return examinedPatchMatches;
         bool matches = true;
         foreach (string relative in PatchFiles)
             if (Hash(PayloadFile(profile, relative)) != Hash(Path.Combine(GameDirectory, relative))) { matches = false; break; }
         examinedPatch = visibleSignature;
-        installedPatch = matches;
+        examinedPatchMatches = matches;
         return matches;
     }
     private void EnsurePackUnchanged(LaunchPlan plan) {

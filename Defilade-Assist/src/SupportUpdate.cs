@@ -109,7 +109,7 @@ internal sealed class SupportUpdate {
  private static bool IsFileComponent(string value){return FileComponent.IsMatch(value)&&!value.EndsWith(".", StringComparison.Ordinal)&&!DeviceName.IsMatch(value.Split('.')[0]);}
  private static bool IsUsable(string root){string format=Path.Combine(root,"payload","update-format.txt");
   return File.Exists(format)&&new FileInfo(format).Length<32&&File.ReadAllText(format).Trim()=="1"&&new PortableInstall(root,false).CheckCompletePayload()==null;}
- private static bool CheckFileDigest(string path,string expected){using(FileStream directFile=File.OpenRead(path))return MatchesDigest(directFile,expected);}
+ private static bool CheckFileDigest(string path,string expected){using(FileStream stream=File.OpenRead(path))return MatchesDigest(stream,expected);}
  /// <summary>
  /// The comparison ignores case because DigestPattern accepts either hex case.
  /// </summary>
