@@ -517,7 +517,7 @@ internal sealed class Launcher : Form
                     (isRepair ? "将修复叛军资源 V" :
                     (isTakeover ? "将覆盖安装叛军资源 V" : "将下载并安装叛军资源 V")));
         text.Append(manifest.version).Append("（约 ").Append(Megabytes(manifest.totalSize)).Append("）。\n\n");
-        text.Append("安装目录：").Append(Path.Combine(installer.GameDirectory, "Defilade-REB")).Append("\n");
+        text.Append("安装目录：").Append(Path.Combine(installer.GameDirectory, RebelResources.AddonDirectory)).Append("\n");
         if (isTakeover)
         {
             text.Append("该目录不是启动器安装的；覆盖前会备份整个目录，卸载时可恢复原状。\n");

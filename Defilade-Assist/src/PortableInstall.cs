@@ -198,7 +198,7 @@ internal sealed class PortableInstall {
         // The GUID keeps staged file names and the backup folder unique to this run, e.g.
         // "20240101-120000-" plus its first 8 hex digits.
         string owner = Guid.NewGuid().ToString("N");
-        string backupDirectory = Path.Combine(GameDirectory, ".defilade-assist-backup", DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + owner.Substring(0, 8));
+        string backupDirectory = Path.Combine(GameDirectory, RebelResources.BackupDirectory, DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + owner.Substring(0, 8));
         string packBackup = null;
         try {
             foreach (string relative in PatchFiles) {
