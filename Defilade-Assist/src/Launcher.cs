@@ -12,7 +12,7 @@ using System.Windows.Forms;
 /// </summary>
 internal sealed class Launcher : Form
 {
-    private const string UiFont = "Microsoft YaHei UI";
+    internal const string UiFont = "Microsoft YaHei UI";
     /// <summary>
     /// Marker lines searched in the tail of the game log; they must match the game-side output
     /// exactly.

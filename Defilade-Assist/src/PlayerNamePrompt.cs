@@ -15,7 +15,7 @@ internal static class PlayerNamePrompt
         using (Form dialog = new Form())
         {
             dialog.Text = "填写玩家名字";
-            dialog.Font = new Font("Microsoft YaHei UI", 10F);
+            dialog.Font = new Font(Launcher.UiFont, 10F);
             dialog.ClientSize = new Size(380, 150);
             dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
             dialog.StartPosition = FormStartPosition.CenterParent;
